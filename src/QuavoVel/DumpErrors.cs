@@ -259,11 +259,8 @@ namespace QuavoVel
                         }
                         else if( type == "wildcard" )
                         {
-                            // This choice tests WildcardCONName, not WildcardExtensionName. An
-                            // empty CON name forces the extension to "WKD", whatever the extension
-                            // setting holds.
                             fileExtension = 
-                                ( Settings.Default.WildcardCONName == String.Empty )
+                                ( Settings.Default.WildcardExtensionName == String.Empty )
                                 ? "WKD"
                                 : Settings.Default.WildcardExtensionName;
                         }
