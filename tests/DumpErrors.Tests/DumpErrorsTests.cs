@@ -1,7 +1,6 @@
 #region
 
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -32,6 +31,8 @@ namespace DumpErrors.Tests
         private readonly        string folder   = Path.Combine( Path.GetTempPath(), "DumpErrors." + Guid.NewGuid().ToString( "N" ) );
         private readonly        string database;
         private readonly        string output;
+
+        private const string stampPattern = @"\d{14}";
 
         private const string ObsoleteView =
               "CREATE TABLE rf_level_definition ( id TEXT, rfc_tech_key INTEGER );"
@@ -225,7 +226,7 @@ namespace DumpErrors.Tests
 
             Assert.Equal( exitCode, exited );
 
-            return Regex.Replace( console, @"\d{14}", "<stamp>" );
+            return Regex.Replace( console, stampPattern, "<stamp>" );
         }
 
         /// <summary>
@@ -234,22 +235,21 @@ namespace DumpErrors.Tests
         /// </summary>
         private string Written()
         {
-            StringBuilder  written = new StringBuilder();
-            List< string > stamps  = new List< string >();
+            StringBuilder written = new StringBuilder();
+            string        first   = null;
 
             foreach( string file in Directory.GetFiles( output ).OrderBy( name => name, StringComparer.Ordinal ) )
             {
-                stamps.Add( Regex.Match( Path.GetFileName( file ), @"\d{14}" ).Value );
+                string stamp = Regex.Match( Path.GetFileName( file ), stampPattern ).Value;
+
+                DateTime.ParseExact( stamp, "yyyyMMddHHmmss", CultureInfo.InvariantCulture );
+                Assert.Equal( first ?? stamp, stamp );
+
+                first = stamp;
                 written.Append( Path.GetFileName( file ) + ":\n" + File.ReadAllText( file ) );
             }
 
-            foreach( string stamp in stamps )
-            {
-                DateTime.ParseExact( stamp, "yyyyMMddHHmmss", CultureInfo.InvariantCulture );
-                Assert.Equal( stamps[ 0 ], stamp );
-            }
-
-            return Regex.Replace( written.ToString(), @"\d{14}", "<stamp>" );
+            return Regex.Replace( written.ToString(), stampPattern, "<stamp>" );
         }
 
         private string Run( string program, string input, out int exitCode, params string[] args )
