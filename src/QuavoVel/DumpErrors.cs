@@ -354,18 +354,23 @@ namespace QuavoVel
                                                                , outputPath
                                                                , confileName) );
 
-                        // Each CON line has the form file, delimiter, count, for example
-                        // "20240101120000_PKB_X.REJ|11".
-                        foreach( string fileName in outputFiles.Keys )
+                        try
                         {
-                            writer.WriteLine( string.Format( "{0}{1}{2}"
-                                                           , fileName
-                                                           , delimiter
-                                                           , outputFiles[ fileName ].ToString()
-                                                           ) );
+                            // Each CON line has the form file, delimiter, count, for example
+                            // "20240101120000_PKB_X.REJ|11".
+                            foreach( string fileName in outputFiles.Keys )
+                            {
+                                writer.WriteLine( string.Format( "{0}{1}{2}"
+                                                               , fileName
+                                                               , delimiter
+                                                               , outputFiles[ fileName ].ToString()
+                                                               ) );
+                            }
                         }
-
-                        writer.Close();
+                        finally
+                        {
+                            writer.Close();
+                        }
 
                         returnStatus = ReturnCode.SUCCESSFUL_DUMP;
                     }
@@ -378,8 +383,8 @@ namespace QuavoVel
                 }
                 finally
                 {
-                    // The connection is closed on every path, including failures. Writers and
-                    // readers that were open when an exception was thrown are not closed here.
+                    // The connection is closed on every path, including failures. The dump and CON
+                    // files are closed where they are written.
                     dbConnection.Close();
                 }
 
@@ -446,63 +451,71 @@ namespace QuavoVel
                                                            outputPath,
                                                            fileName));
 
-                    if (type == "obsolete")
+                    try
                     {
-                        writer.WriteLine("OBSOLETE_RF_MEMBER_NAME");
-                    }
-                    else
-                    {
-                        string delim =  "|";
-
-                        if( type == "wildcard" )
+                        if (type == "obsolete")
                         {
-                            delim = ( Settings.Default.WildcardDelimiter == String.Empty )
-                                      ? "|"
-                                      : Settings.Default.WildcardDelimiter;
+                            writer.WriteLine("OBSOLETE_RF_MEMBER_NAME");
                         }
-
-                        // The header row is the column list, with commas replaced by the output
-                        // delimiter.
-                        writer.WriteLine( columnsString.Replace( ",", delim ));
-                    }                    
-
-                    // The count is bumped by one for the header line. It then equals the number of
-                    // lines in the dump file, and that is the value the CON file records.
-                    rowCount++;
-
-                    reader = command.ExecuteReader();
-
-                    while (reader.Read())
-                    {
-                        columnValues.Clear();
-
-                        for (int ii = 0; ii < reader.FieldCount; ii++)
+                        else
                         {
-                            // Values are trimmed, and a null becomes an empty field. A value that
-                            // contains the delimiter is not escaped.
-                            columnValues.Append( reader[ ii ]
-                                                    .ToString()
-                                                    .Trim());
+                            string delim =  "|";
 
-                            if( ii != reader.FieldCount - 1 )
+                            if( type == "wildcard" )
                             {
-                                string delim = "|";
-
-                                if( type == "wildcard" )
-                                {
-                                    delim = ( Settings.Default.WildcardDelimiter == String.Empty )
-                                              ? delim
-                                              : Settings.Default.WildcardDelimiter;
-                                }
-
-                                columnValues.Append( delim );
+                                delim = ( Settings.Default.WildcardDelimiter == String.Empty )
+                                          ? "|"
+                                          : Settings.Default.WildcardDelimiter;
                             }
+
+                            // The header row is the column list, with commas replaced by the output
+                            // delimiter.
+                            writer.WriteLine( columnsString.Replace( ",", delim ));
+                        }                    
+
+                        // The count is bumped by one for the header line. It then equals the number of
+                        // lines in the dump file, and that is the value the CON file records.
+                        rowCount++;
+
+                        reader = command.ExecuteReader();
+
+                        while (reader.Read())
+                        {
+                            columnValues.Clear();
+
+                            for (int ii = 0; ii < reader.FieldCount; ii++)
+                            {
+                                // Values are trimmed, and a null becomes an empty field. A value that
+                                // contains the delimiter is not escaped.
+                                columnValues.Append( reader[ ii ]
+                                                        .ToString()
+                                                        .Trim());
+
+                                if( ii != reader.FieldCount - 1 )
+                                {
+                                    string delim = "|";
+
+                                    if( type == "wildcard" )
+                                    {
+                                        delim = ( Settings.Default.WildcardDelimiter == String.Empty )
+                                                  ? delim
+                                                  : Settings.Default.WildcardDelimiter;
+                                    }
+
+                                    columnValues.Append( delim );
+                                }
+                            }
+
+                            writer.WriteLine( columnValues.ToString() );
                         }
 
-                        writer.WriteLine( columnValues.ToString() );
+                        reader.Close();
                     }
-
-                    writer.Close();
+                    finally
+                    {
+                        // The dump file is closed even when the query or a write fails.
+                        writer.Close();
+                    }
                 }
 
                 return rowCount;
@@ -567,11 +580,11 @@ namespace QuavoVel
 
                 if ( type == "structure" )
                 {
-                    // Structure errors come from AG_ tables plus three fixed import tables. In
-                    // LIKE, the underscore is itself a one-character wildcard.
+                    // Structure errors come from AG_ tables plus three fixed import tables. The
+                    // underscore is escaped, as in LIKE it would match any one character.
                     command.CommandText =
                         "SELECT table_name FROM   user_tables" 
-                       + " WHERE  table_name LIKE 'AG_%' "
+                       + " WHERE  table_name LIKE 'AG\\_%' ESCAPE '\\' "
                        + "        OR table_name IN ("
                        + "            'EXT_EPSD_ERRORS',"
                        + "            'EXT_EPSD_IMPORT_MEMBER_REL',"

@@ -76,6 +76,8 @@ namespace DumpErrors.Tests
             MakeDatabase( "CREATE TABLE AG_PRODUCT ( CODE TEXT, PARENT TEXT, NOTE TEXT );"
                         + "INSERT INTO AG_PRODUCT VALUES ( ' P1 ', NULL, 'no parent ' ), ( 'P2', 'P1', 'loop' );"
                         + "CREATE TABLE AG_EMPTY ( CODE TEXT );"
+                        + "CREATE TABLE AGENT_LOG ( CODE TEXT );"
+                        + "INSERT INTO AGENT_LOG VALUES ( 'not an AG_ table' );"
                         + "CREATE TABLE EXT_EPSD_ERRORS ( LINE_NO INTEGER, MESSAGE TEXT );"
                         + "INSERT INTO EXT_EPSD_ERRORS VALUES ( 7, 'Bad date' );"
                         + "CREATE TABLE OTHER_ERRORS ( CODE TEXT );"
