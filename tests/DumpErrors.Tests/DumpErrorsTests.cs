@@ -34,7 +34,7 @@ namespace DumpErrors.Tests
 
         private const string stampPattern = @"\d{14}";
 
-        private const string ObsoleteView =
+        private const string obsoleteView =
               "CREATE TABLE rf_level_definition ( id TEXT, rfc_tech_key INTEGER );"
             + "CREATE TABLE rfsmbr42ml ( member_tech_key INTEGER, DESCR TEXT );"
             + "INSERT INTO rfsmbr42ml VALUES ( 1, ' Old product ' ), ( 2, 'Current product' );"
@@ -42,7 +42,7 @@ namespace DumpErrors.Tests
             + "INSERT INTO OBSOLETE_MEMBERS VALUES ( 1 );"
             + "CREATE VIEW PF_DEO_X_PRODUCT AS SELECT memb_key FROM OBSOLETE_MEMBERS;";
 
-        private const string WildcardTables =
+        private const string wildcardTables =
               "CREATE TABLE AG_A ( CODE TEXT, NOTE TEXT );"
             + "INSERT INTO AG_A VALUES ( 'A1', NULL ), ( 'A2', 'y' );"
             + "CREATE TABLE B ( CODE TEXT, NOTE TEXT );"
@@ -68,7 +68,7 @@ namespace DumpErrors.Tests
 
         #endregion
 
-        #region Tests of each job
+        #region Tests of each dump type
 
         [Fact]
         public void StructureDumpsEachAgAndImportTableThatHasRows()
@@ -113,7 +113,7 @@ namespace DumpErrors.Tests
         [Fact]
         public void ObsoleteDumpsTheMemberNamesOfEachObsoleteView()
         {
-            MakeDatabase( ObsoleteView + "INSERT INTO rf_level_definition VALUES ( 'PRODUCT', 42 ), ( 'REGION', 7 );" );
+            MakeDatabase( obsoleteView + "INSERT INTO rf_level_definition VALUES ( 'PRODUCT', 42 ), ( 'REGION', 7 );" );
 
             Dump( 40, "EPBATCH", database, output, "obsolete" );
 
@@ -125,7 +125,7 @@ namespace DumpErrors.Tests
         [Fact]
         public void WildcardDumpsTheViewsAndTablesThatMatchAnyPattern()
         {
-            MakeDatabase( WildcardTables );
+            MakeDatabase( wildcardTables );
 
             Dump( 40, "EPBATCH", database, output, "wildcard", "pf_du_%_Err_v, Ag_%" );
 
@@ -153,7 +153,7 @@ namespace DumpErrors.Tests
                 + "<setting name=\"WildcardDelimiter\" serializeAs=\"String\"><value>;</value></setting>"
                 + "<setting name=\"DateFirst\" serializeAs=\"String\"><value>False</value></setting>"
                 + "</DumpErrors.Properties.Settings></userSettings></configuration>" );
-            MakeDatabase( WildcardTables );
+            MakeDatabase( wildcardTables );
 
             Dump( 40, "EPBATCH", database, output, "wildcard", "AG_%" );
 
@@ -193,7 +193,7 @@ namespace DumpErrors.Tests
         [Fact]
         public void AFailureInsideTheDumpCannotDump()
         {
-            MakeDatabase( ObsoleteView + "INSERT INTO rf_level_definition VALUES ( 'REGION', 7 );" );
+            MakeDatabase( obsoleteView + "INSERT INTO rf_level_definition VALUES ( 'REGION', 7 );" );
 
             Assert.Equal( "No password found for key 'NOBODY'.\nDump failed\n"
                         , Dump( 215, "NOBODY", database, output, "obsolete" ) );
